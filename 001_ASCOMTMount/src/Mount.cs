@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
-using ASCOM.Utilities.Exceptions;
 
 namespace ASCOM.TMount
 {
@@ -86,7 +85,7 @@ namespace ASCOM.TMount
 					// The server program is started before connecting so the pipe server exists to
 					// accept the client. The connect then waits up to 2000 ms.
 					GUtil.StartExe("{6F715323-302A-4246-B42F-45A705EC5FC5}", "TMount.exe");
-					pipe_.ConnectAsync(2000).Wait();
+					pipe_.ConnectAsync(new CancellationTokenSource(2000).Token).Wait();
 				}
 			}
             catch

@@ -3,6 +3,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Drawing;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using System;
 
 // Windows API消息发送类
@@ -32,6 +35,82 @@ static class GUtil
     public static String fromid(string id)
     {
        return i18n_.fromid(id);
+    }
+
+    // start the program from this assembly's folder unless it already runs
+    public static void StartExe(string mutexName, string exeName)
+    {
+        // On Windows the running program holds the named mutex.
+        Mutex mutex;
+        try
+        {
+            if (Mutex.TryOpenExisting(mutexName, out mutex))
+            {
+                mutex.Dispose();
+                return;
+            }
+        }
+        catch (UnauthorizedAccessException)
+        {
+            // the mutex exists but belongs to another user: the program runs
+            return;
+        }
+
+        // Mono's named mutexes are per process, so the process list is checked as well.
+        bool onMono = Type.GetType("Mono.Runtime") != null;
+        Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exeName));
+        bool found = running.Length > 0;
+        foreach (Process p in running)
+        {
+            p.Dispose();
+        }
+        // Mono names other processes after the runtime binary (mono-sgen), not after the managed
+        // program, so on Linux the command lines of mono processes are searched for the exe too.
+        if (!found && onMono && Directory.Exists("/proc"))
+        {
+            foreach (string proc in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    string[] args = File.ReadAllText(Path.Combine(proc, "cmdline")).Split('\0');
+                    if (args.Length > 1 && Path.GetFileName(args[0]).StartsWith("mono"))
+                    {
+                        for (int i = 1; i < args.Length; i++)
+                        {
+                            if (string.Equals(Path.GetFileName(args[i]), exeName, StringComparison.OrdinalIgnoreCase))
+                            {
+                                found = true;
+                            }
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // not a process folder, or the process ended meanwhile
+                }
+            }
+        }
+        if (found)
+        {
+            return;
+        }
+
+        string dir  = Path.GetDirectoryName(typeof(GUtil).Assembly.Location);
+        string path = Path.Combine(dir, exeName);
+        var info = new ProcessStartInfo();
+        if (onMono)
+        {
+            // under Mono an .exe is not directly executable
+            info.FileName  = "mono";
+            info.Arguments = "\"" + path + "\"";
+        }
+        else
+        {
+            info.FileName = path;
+        }
+        info.UseShellExecute  = false;
+        info.WorkingDirectory = dir;
+        Process.Start(info);
     }
 
     // 获取消息对话框标题

@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Drawing;
 using ASCOM.TMount;
-using TFlash;
 
 
 namespace ASCOM.TMount
@@ -473,7 +472,7 @@ namespace ASCOM.TMount
             {
                 Main.SetUpgrading(false);
                 // Reconnect via App (owner) so 'connected' is restored.
-                if (impl_.IsConnected()) App.Get().Connect(false);
+                if (impl_.IsConnected()) App.Get().Connect(false, false);
             }
             // unsubscribe callback function from serial port data received event
             if (Main._eINTERFACE == Main.eINTERFACE.NetWork)
@@ -645,7 +644,7 @@ namespace ASCOM.TMount
                 SetUpgradeInProgress(_isUpgSH, false);
                 Main.SetUpgrading(false);
                 // Reconnect so Main resumes polling timer before closing
-                if (impl_.IsConnected()) App.Get().Connect(false);
+                if (impl_.IsConnected()) App.Get().Connect(false, false);
                 if (this.InvokeRequired)
                 {
                     this.Invoke(new Action(() =>

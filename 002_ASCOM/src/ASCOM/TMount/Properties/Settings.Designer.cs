@@ -12,5 +12,14 @@ namespace ASCOM.TMount.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string FirmwareUrl {
+            get {
+                return ((string)(this["FirmwareUrl"]));
+            }
+        }
     }
 }

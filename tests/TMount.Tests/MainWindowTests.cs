@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ASCOM.TMount;
+using PipeMethodCalls;
+using PipeMethodCalls.NetJson;
+using Xunit;
+
+namespace TMount.Tests
+{
+    /// <summary>
+    /// The main window: start, connect and disconnect, status, theme and log (jobs 1, 2, 3, 5, 10
+    /// and 11).
+    /// </summary>
+    public class MainWindowTests : IDisposable
+    {
+        public MainWindowTests()
+        {
+            TestApp.Start();
+        }
+
+        public void Dispose()
+        {
+            TestApp.Disconnect();
+        }
+
+        [Fact]
+        public void StartShowsOneWindowAndServesTheMountOverThePipe()
+        {
+            Assert.Equal(1, TestApp.Ui(() => Application.OpenForms.OfType<Main>().Count()));
+            Assert.Contains(svnrev.ver, TestApp.Ui(() => TestApp.Window.Text));
+            using (var pipe = new PipeClient<IMount>(new NetJsonPipeSerializer(), "{3D85989C-76E2-4EF9-AF8B-F241D894A8A2}"))
+            {
+                pipe.ConnectAsync(new System.Threading.CancellationTokenSource(5000).Token).Wait();
+                Assert.False(pipe.InvokeAsync<IMount, bool>(im => im.IsConnected()).Result);
+            }
+        }
+
+        [Fact]
+        public void NetworkConnectShowsStatusAndDisconnectClearsIt()
+        {
+            TestApp.ConnectNetwork();
+            Button connect = TestApp.Find<Button>(TestApp.Window, "btnConnect");
+            Label status = TestApp.Find<Label>(TestApp.Window, "lbStatus");
+            TestApp.WaitUntil(() => TestApp.Ui(() => status.Text).Contains("N"));
+            Assert.Equal("Disconnect", TestApp.Ui(() => connect.Text));
+            Assert.True(TestApp.Ui(() => TestApp.Find<Button>(TestApp.Window, "btnPark").Enabled));
+
+            TestApp.Click(TestApp.Window, "btnConnect");
+            TestApp.WaitUntil(() => !TestApp.Impl.IsConnected());
+            Assert.Equal("Connect", TestApp.Ui(() => connect.Text));
+            Assert.False(TestApp.Ui(() => TestApp.Find<Button>(TestApp.Window, "btnSetup").Enabled));
+        }
+
+        [Fact]
+        public void ConnectErrorIsShownForAnEmptyAddressAndForNoAnswer()
+        {
+            TestApp.Ui(() => TestApp.Find<RadioButton>(TestApp.Window, "rbNetWork").Checked = true);
+            foreach (string address in new[] { "", "127.0.0.6" })
+            {
+                TestApp.Ui(() => TestApp.Window.textNetWork.Text = address);
+                TestApp.Click(TestApp.Window, "btnConnect");
+                Assert.Contains("Failed to open network socket.", TestApp.AnswerMessageBox());
+                Assert.False(Main._isConnected);
+            }
+        }
+
+        [Fact]
+        public void SerialConnectReportsThePortThatCannotOpen()
+        {
+            TestApp.Ui(() =>
+            {
+                TestApp.Find<RadioButton>(TestApp.Window, "rbSerial").Checked = true;
+                TestApp.Find<ComboBox>(TestApp.Window, "comboComPort").Text = "COM250";
+            });
+            TestApp.Click(TestApp.Window, "btnConnect");
+            Assert.Contains("Failed to open COM port (COM250)", TestApp.AnswerMessageBox());
+            Assert.Equal(Main.eINTERFACE.Serial, Main._eINTERFACE);
+        }
+
+        [Fact]
+        public void LostMountEndsInAMessageAndADisconnectedWindow()
+        {
+            TestApp.ConnectNetwork();
+            TestApp.Mount.Stop();
+            try
+            {
+                Assert.Contains(GUtil.fromid("badconerror"), TestApp.AnswerMessageBox(timeoutMs: 30000));
+                TestApp.WaitUntil(() => TestApp.Ui(() => TestApp.Find<Button>(TestApp.Window, "btnConnect").Text) == "Connect");
+                Assert.False(TestApp.Impl.IsConnected());
+            }
+            finally
+            {
+                TestApp.StartMount();
+            }
+        }
+
+        [Fact]
+        public void StatusShowsTrackingPositionAndFirmwareAndErrorsArePopped()
+        {
+            TestApp.ConnectNetwork();
+            TestApp.Impl.SetTracking(true);
+            TestApp.WaitUntil(() => TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbTracking").Text) == "Tracking: On");
+            TestApp.WaitUntil(() => TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbPosition").Text).StartsWith("RA "));
+            Assert.Contains("_VERSION", TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbVersion").Text));
+
+            TestApp.Impl.FireEvent(eCMD.EVT_ERROR, "mount said no");
+            Assert.Contains("mount said no", TestApp.AnswerMessageBox());
+        }
+
+        [Fact]
+        public void NightThemeRecoloursEveryWindowAndDayRestoresIt()
+        {
+            CheckBox night = TestApp.Find<CheckBox>(TestApp.Window, "chkNight");
+            try
+            {
+                TestApp.Ui(() => night.Checked = true);
+                Assert.Equal(ThemeColors.NightFormBack, TestApp.Ui(() => TestApp.Window.BackColor));
+                Assert.Equal(ThemeColors.NightButtonBack, TestApp.Ui(() => TestApp.Find<Button>(TestApp.Window, "btnConnect").BackColor));
+                using (var park = TestApp.Ui(() => new ParkEvent()))
+                {
+                    Assert.Equal(ThemeColors.NightFormBack, TestApp.Ui(() => park.BackColor));
+                }
+            }
+            finally
+            {
+                TestApp.Ui(() => night.Checked = false);
+            }
+            Assert.Equal(ThemeColors.DayFormBack, TestApp.Ui(() => TestApp.Window.BackColor));
+            Assert.Equal(ThemeColors.DayText, TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbStatus").ForeColor));
+        }
+
+        [Fact]
+        public void SaveLogWritesTheActionsIntoANewFile()
+        {
+            CheckBox saveLog = TestApp.Find<CheckBox>(TestApp.Window, "chkSaveLog");
+            TestApp.ConnectNetwork();
+            try
+            {
+                TestApp.Ui(() => saveLog.Checked = true);
+                TestApp.Impl.GoHome();
+                Assert.StartsWith(Impl._logDir, Impl._logFile);
+                Assert.Contains("Go Home", File.ReadAllText(Impl._logFile));
+            }
+            finally
+            {
+                TestApp.Ui(() => saveLog.Checked = false);
+            }
+        }
+    }
+}
