@@ -12,8 +12,8 @@ static class ThemeManager
     internal static ThemeMode CurrentTheme = ThemeMode.Day;
 
     /// <summary>
-    /// Colours the control and all its children for the current theme. The Night* controls paint
-    /// themselves from CurrentTheme, so they are only invalidated.
+    /// Colours the control and all its children for the current theme. The owner-drawn Night*
+    /// controls paint themselves from CurrentTheme, so they are only invalidated.
     /// </summary>
     internal static void ApplyTheme(Control control)
     {
@@ -21,7 +21,7 @@ static class ThemeManager
         Color text = isNight ? ThemeColors.NightText : ThemeColors.DayText;
         Color input = isNight ? ThemeColors.NightInputBack : ThemeColors.DayInputBack;
 
-        if (control is NightTextBox || control is NightRadioButton || control is NightTabControl || control is NightProgressBar)
+        if (control is NightRadioButton || control is NightTabControl || control is NightProgressBar)
         {
             control.Invalidate();
         }

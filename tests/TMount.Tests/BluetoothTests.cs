@@ -40,7 +40,7 @@ namespace TMount.Tests
             TestApp.Ui(() => list.Items[0].Selected = true);
 
             TestApp.WaitUntil(() => TestApp.Ui(() => search.IsDisposed || !search.Visible));
-            TestApp.WaitUntil(() => TestApp.Impl.IsConnected() && Main._isConnected);
+            TestApp.WaitConnected();
             Assert.Equal("TestBLE", TestApp.Ui(() => TestApp.Window.textBluetooth.Text));
             Assert.Matches(@"^[+-]\d\d\*\d\d:\d\d$", TestApp.Impl.GetLati());
             TestApp.WaitUntil(() => TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbStatus").Text).Contains("N"));
@@ -51,9 +51,10 @@ namespace TMount.Tests
             TestApp.WaitUntil(() => !Main._isConnected && !Main._isBluetoothConnected);
             Assert.False(TestApp.Impl.IsConnected());
             TestApp.Ui(() => search.Close());
+            TestApp.Disconnect();
 
             TestApp.Click(TestApp.Window, "btnConnect");
-            TestApp.WaitUntil(() => TestApp.Impl.IsConnected() && Main._isConnected);
+            TestApp.WaitConnected();
             Assert.Equal(TestApp.Mount.AtHome, TestApp.Impl.AtHome());
         }
     }

@@ -47,6 +47,12 @@ namespace TMount.Tests
             TestApp.Disconnect();
         }
 
+        private void Connect()
+        {
+            mount_.Connected = true;
+            TestApp.WaitConnected();
+        }
+
         private static bool Near(double expected, double actual, double tolerance)
         {
             return Math.Abs(expected - actual) <= tolerance;
@@ -56,7 +62,7 @@ namespace TMount.Tests
         public void ConnectedConnectsThroughTheRunningProgramAndDisconnects()
         {
             Assert.False(mount_.Connected);
-            mount_.Connected = true;
+            Connect();
             Assert.True(mount_.Connected);
             TestApp.WaitUntil(() => Main._isConnected);
 
@@ -80,7 +86,7 @@ namespace TMount.Tests
         [Fact]
         public void PositionIsReadFromTheMount()
         {
-            mount_.Connected = true;
+            Connect();
             Assert.InRange(mount_.RightAscension, 0, 24);
             Assert.InRange(mount_.Declination, -90, 90);
             Assert.InRange(mount_.Altitude, -90, 90);
@@ -95,7 +101,7 @@ namespace TMount.Tests
         [Fact]
         public void SlewsMoveTheMountToTheTargetAndCanBeAborted()
         {
-            mount_.Connected = true;
+            Connect();
             typeof(Impl).GetField("fTargetRightAscension_", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(TestApp.Impl, double.NaN);
             Assert.Throws<ValueNotSetException>(() => mount_.TargetRightAscension);
 
@@ -120,7 +126,7 @@ namespace TMount.Tests
         [Fact]
         public void SyncsSetThePosition()
         {
-            mount_.Connected = true;
+            Connect();
             double ra = (mount_.SiderealTime + 3) % 24;
             mount_.SyncToCoordinates(ra, -20);
             TestApp.WaitUntil(() => Near(ra, mount_.RightAscension, 0.01) && Near(-20, mount_.Declination, 0.02));
@@ -134,7 +140,7 @@ namespace TMount.Tests
         [Fact]
         public void ParkRefusesMovesUntilUnparkAndFindHomeEndsAtHome()
         {
-            mount_.Connected = true;
+            Connect();
             mount_.Park();
             TestApp.WaitUntil(() => mount_.AtPark);
             Assert.Throws<ParkedException>(() => mount_.SlewToCoordinatesAsync(1, 1));
@@ -149,7 +155,7 @@ namespace TMount.Tests
         [Fact]
         public void MoveAxisMovesWithinAxisRatesAndRefusesTheRest()
         {
-            mount_.Connected = true;
+            Connect();
             IRate rate = mount_.AxisRates(TelescopeAxes.axisPrimary).Cast<IRate>().Single();
             Assert.Empty(mount_.AxisRates(TelescopeAxes.axisTertiary).Cast<IRate>());
             Assert.True(mount_.CanMoveAxis(TelescopeAxes.axisSecondary));
@@ -171,7 +177,7 @@ namespace TMount.Tests
         [Fact]
         public void PulseGuideNudgesAtTheGuideRate()
         {
-            mount_.Connected = true;
+            Connect();
             mount_.GuideRateRightAscension = 0.8 * 15.041084 / 3600;
             Assert.Equal(0.8 * 15.041084 / 3600, mount_.GuideRateDeclination, 6);
 
@@ -183,7 +189,7 @@ namespace TMount.Tests
         [Fact]
         public void TrackingAndItsRatesExceptKing()
         {
-            mount_.Connected = true;
+            Connect();
             mount_.Tracking = false;
             Assert.False(mount_.Tracking);
             mount_.Tracking = true;
@@ -199,7 +205,7 @@ namespace TMount.Tests
         [Fact]
         public void SiteValuesAreCheckedAndTheDateIsUtc()
         {
-            mount_.Connected = true;
+            Connect();
             mount_.SiteLatitude = -33.5;
             Assert.Equal(-33.5, mount_.SiteLatitude, 3);
             mount_.SiteLongitude = 151.25;
@@ -223,7 +229,7 @@ namespace TMount.Tests
             Assert.Equal(3, mount_.InterfaceVersion);
             Assert.False(mount_.CanSlewAltAz);
             Assert.Throws<NotConnectedException>(() => mount_.CanPark);
-            mount_.Connected = true;
+            Connect();
             Assert.True(mount_.CanPark && mount_.CanSlewAsync && mount_.CanSync && mount_.CanSetTracking);
             Assert.False(mount_.CanSetRightAscensionRate);
 

@@ -140,7 +140,18 @@ namespace TMount.Tests
             {
                 Click(Window, "btnConnect");
             }
-            WaitUntil(() => Impl.IsConnected() && Main._isConnected);
+            WaitConnected();
+        }
+
+        private static Thread statusLoop_;
+
+        /// <summary>
+        /// Waits for the connection and keeps its status loop, which Disconnect waits out.
+        /// </summary>
+        public static void WaitConnected()
+        {
+            WaitUntil(() => Impl.IsConnected() && Main._isConnected && Impl.thrdLoop_ != null);
+            statusLoop_ = Impl.thrdLoop_;
         }
 
         public static void Disconnect()
@@ -150,6 +161,13 @@ namespace TMount.Tests
                 Impl.Connect(false, false);
             }
             WaitUntil(() => !Main._isConnected);
+            // Disconnect waits only 100 ms for the status loop; one still in its pause would run on
+            // into the next test's connection.
+            if (statusLoop_ != null)
+            {
+                statusLoop_.Join(10000);
+                statusLoop_ = null;
+            }
         }
     }
 }
