@@ -102,10 +102,12 @@ namespace ASCOM.TMount
             {
                 // Once connected, a continuation drops the client when the server closes its end,
                 // so the next ConnectPipe builds a fresh client instead of reusing a dead one. It
-                // runs on a pool thread, so it can clear pipe_ while another call is using it.
-                pipe_.WaitForRemotePipeCloseAsync().ContinueWith(_ =>
+                // closes only the client it was attached to, and only while pipe_ still holds it,
+                // so a client built after this one was closed is left alone.
+                var client = pipe_;
+                client.WaitForRemotePipeCloseAsync().ContinueWith(_ =>
                 {
-                    this.ClosePipe();
+                    if (Interlocked.CompareExchange(ref pipe_, null, client) == client) client.Dispose();
                 });
             }
 

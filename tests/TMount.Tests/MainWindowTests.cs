@@ -113,10 +113,12 @@ namespace TMount.Tests
         public void NightThemeRecoloursEveryWindowAndDayRestoresIt()
         {
             CheckBox night = TestApp.Find<CheckBox>(TestApp.Window, "chkNight");
+            Setup setup = TestApp.Ui(() => { Setup open = new Setup(); open.Show(TestApp.Window); return open; });
             try
             {
                 TestApp.Ui(() => night.Checked = true);
                 Assert.Equal(ThemeColors.NightFormBack, TestApp.Ui(() => TestApp.Window.BackColor));
+                Assert.Equal(ThemeColors.NightFormBack, TestApp.Ui(() => setup.BackColor));
                 Assert.Equal(ThemeColors.NightButtonBack, TestApp.Ui(() => TestApp.Find<Button>(TestApp.Window, "btnConnect").BackColor));
                 using (var park = TestApp.Ui(() => new ParkEvent()))
                 {
@@ -127,6 +129,8 @@ namespace TMount.Tests
             {
                 TestApp.Ui(() => night.Checked = false);
             }
+            Assert.Equal(ThemeColors.DayFormBack, TestApp.Ui(() => setup.BackColor));
+            TestApp.Ui(() => setup.Close());
             Assert.Equal(ThemeColors.DayFormBack, TestApp.Ui(() => TestApp.Window.BackColor));
             Assert.Equal(ThemeColors.DayText, TestApp.Ui(() => TestApp.Find<Label>(TestApp.Window, "lbStatus").ForeColor));
         }

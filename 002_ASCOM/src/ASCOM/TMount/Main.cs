@@ -130,6 +130,8 @@ namespace ASCOM.TMount
             isEvtRegistered_ = true;
             evtTimer.Stop();
             App.Get().evt += new Impl.EvtHandler(ImplEventHandler);
+            // a connect made before this took the events fired EVT_CONNECT unseen
+            ShowEvent(eCMD.EVT_CONNECT, App.Get().IsConnected() ? "1" : "0", null);
         }
 
         /// <summary>
@@ -288,7 +290,10 @@ namespace ASCOM.TMount
         private void chkNight_CheckedChanged(object sender, EventArgs e)
         {
             ThemeManager.CurrentTheme = chkNight.Checked ? ThemeMode.Night : ThemeMode.Day;
-            ThemeManager.ApplyTheme(this);
+            foreach (Form form in Application.OpenForms)
+            {
+                ThemeManager.ApplyTheme(form);
+            }
         }
 
         private void chkSaveLog_CheckedChanged(object sender, EventArgs e)
