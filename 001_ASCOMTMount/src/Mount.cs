@@ -73,9 +73,10 @@ namespace ASCOM.TMount
                 }
             }
 
+            PipeMethodCalls.PipeClient<IMount> fresh = null;
             if (pipe_ == null)
             {
-                pipe_ = new PipeMethodCalls.PipeClient<IMount>(new PipeMethodCalls.NetJson.NetJsonPipeSerializer(), "{3D85989C-76E2-4EF9-AF8B-F241D894A8A2}");
+                pipe_ = fresh = new PipeMethodCalls.PipeClient<IMount>(new PipeMethodCalls.NetJson.NetJsonPipeSerializer(), "{3D85989C-76E2-4EF9-AF8B-F241D894A8A2}");
             }
 
             try
@@ -98,17 +99,12 @@ namespace ASCOM.TMount
                 this.ClosePipe();
                 throw new NotConnectedException("Failed to connect pipe");
             }
-            else
+            else if (fresh != null)
             {
-                // Once connected, a continuation drops the client when the server closes its end,
-                // so the next ConnectPipe builds a fresh client instead of reusing a dead one. It
-                // closes only the client it was attached to, and only while pipe_ still holds it,
-                // so a client built after this one was closed is left alone.
-                var client = pipe_;
-                client.WaitForRemotePipeCloseAsync().ContinueWith(_ =>
-                {
-                    if (Interlocked.CompareExchange(ref pipe_, null, client) == client) client.Dispose();
-                });
+                // Once, for the client this call connected: a continuation disposes that client
+                // when the server closes its end. It leaves pipe_ alone, so calls in flight never
+                // find it null; the next ConnectPipe replaces a client that is no longer connected.
+                fresh.WaitForRemotePipeCloseAsync().ContinueWith(_ => fresh.Dispose());
             }
 
         }
@@ -261,9 +257,9 @@ namespace ASCOM.TMount
         {
             // Clean up the util object
             util_.Dispose();
-			// Dispose does not close the pipe. The server process and pipe stay up until a
-			// disconnect or until the server closes.
+			// The pipe client is closed too; the server process and its mount link stay up.
 			util_ = null;
+			ClosePipe();
         }
 
 

@@ -92,9 +92,9 @@ internal class i18n
         {
             // 把节点作为一个XML元素来读取
             XmlAttributeCollection objNamedNodeMap = childitems.Item(index1).Attributes;
-            // Elements with fewer than two attributes are skipped; those with an empty id or empty
-            // val are skipped too.
-            if (objNamedNodeMap.Count >= 2)
+            // Comments, text and elements with fewer than two attributes are skipped; those with an
+            // empty id or empty val are skipped too.
+            if (objNamedNodeMap != null && objNamedNodeMap.Count >= 2)
             {
                 XmlAttribute objItemID    = objNamedNodeMap["id"];
                 if (objItemID  != null

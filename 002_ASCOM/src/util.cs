@@ -339,9 +339,11 @@ static class GUtil
             bNegative = true;
             fDMS = -fDMS;
         }
-        nD = (int)fDMS;
-        // Truncates to whole seconds first: 12.5125 gives 1845 s, which is 30 m 45 s.
-        int nTemp = (int)((fDMS - nD) * 3600);
+        // Truncates to whole seconds after dropping floating-point noise: 12.5125 gives 1845 s
+        // past 12 degrees, which is 30 m 45 s.
+        int nTemp = (int)Math.Round(fDMS * 3600, 6);
+        nD = nTemp / 3600;
+        nTemp -= nD * 3600;
         nM = nTemp / 60;
         nS = nTemp - nM * 60;
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Windows.Forms;
 using ASCOM.TMount;
 using Xunit;
@@ -14,7 +15,7 @@ namespace TMount.Tests
         public BluetoothTests()
         {
             TestApp.Start();
-            Environment.SetEnvironmentVariable("TMOUNT_BLE_DEVICES", "TestBLE=" + TestApp.MountAddress + ":8080");
+            Environment.SetEnvironmentVariable("TMOUNT_BLE_DEVICES", "TestBLE=" + TestApp.MountAddress + ":8080;Spare1=127.0.0.9:8080;Spare2=127.0.0.10:8080;Spare3=127.0.0.11:8080");
             TestApp.Ui(() => TestApp.Find<RadioButton>(TestApp.Window, "rbBluetooth").Checked = true);
         }
 
@@ -36,7 +37,7 @@ namespace TMount.Tests
             SearchEvent search = OpenSearch();
             ListView list = TestApp.Find<ListView>(search, "bluetoothListView");
             TestApp.Click(search, "btnScan");
-            TestApp.WaitUntil(() => TestApp.Ui(() => list.Items.Count) == 1);
+            TestApp.WaitUntil(() => TestApp.Ui(() => list.Items.Count) == 4);
             TestApp.Ui(() => list.Items[0].Selected = true);
 
             TestApp.WaitUntil(() => TestApp.Ui(() => search.IsDisposed || !search.Visible));
@@ -56,6 +57,21 @@ namespace TMount.Tests
             TestApp.Click(TestApp.Window, "btnConnect");
             TestApp.WaitConnected();
             Assert.Equal(TestApp.Mount.AtHome, TestApp.Impl.AtHome());
+        }
+
+        [Fact]
+        public void QueuedBlocksAreReadInTheOrderTheyCame()
+        {
+            lock (Main._bluetoothRecvQueue)
+            {
+                Main._bluetoothRecvQueue.Enqueue(Encoding.ASCII.GetBytes("abcdef"));
+                Main._bluetoothRecvQueue.Enqueue(Encoding.ASCII.GetBytes("gh#"));
+            }
+            IBle ble = new IBle();
+            byte[] buffer = new byte[9];
+            int first = ble.Read(buffer, 0, 4);
+            int rest = ble.Read(buffer, first, 5);
+            Assert.Equal("abcdefgh#", Encoding.ASCII.GetString(buffer, 0, first + rest));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -252,6 +253,15 @@ namespace TMount.Tests
             TestApp.Click(dialog, "buttonOK");
             TestApp.WaitUntil(() => new Config().WifiAddress == "127.0.0.7");
             Assert.Equal("COM9", new Config().ComPort);
+
+            // a settings file held by another save is left as it is
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TMount.xml");
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.Equal("", new Config().WifiAddress);
+                new Config().MoveRate = 7;
+            }
+            Assert.Equal("127.0.0.7", new Config().WifiAddress);
         }
 
         [Fact]

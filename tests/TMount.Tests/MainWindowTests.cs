@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using ASCOM.TMount;
 using PipeMethodCalls;
@@ -93,6 +97,73 @@ namespace TMount.Tests
             finally
             {
                 TestApp.StartMount();
+            }
+
+            // a link lost while the window's flag is already down still ends the status loop
+            TestApp.ConnectNetwork();
+            Thread loop = TestApp.Impl.thrdLoop_;
+            Main._isConnected = false;
+            TestApp.Mount.Stop();
+            try
+            {
+                Assert.True(loop.Join(30000));
+            }
+            finally
+            {
+                TestApp.StartMount();
+            }
+        }
+
+        /// <summary>
+        /// The mount's link as a slow line: records what Impl writes and hands each queued part of
+        /// a reply over 100 ms after the one before.
+        /// </summary>
+        private class SlowLink : Iface
+        {
+            public readonly List<string> Written = new List<string>();
+            public readonly Queue<string> Parts = new Queue<string>();
+            private int due_ = Environment.TickCount;
+
+            public bool IsOpen { get { return true; } }
+
+            public int BytesToRead { get { return Parts.Count > 0 && Environment.TickCount - due_ >= 0 ? Parts.Peek().Length : 0; } }
+
+            public int Read(byte[] buffer, int offset, int count)
+            {
+                byte[] part = Encoding.ASCII.GetBytes(Parts.Dequeue());
+                Array.Copy(part, 0, buffer, offset, part.Length);
+                due_ = Environment.TickCount + 100;
+                return part.Length;
+            }
+
+            public void WriteLine(string text) { Written.Add(text); }
+            public void Open(Config cfg) { }
+            public void Close() { }
+            public void FlushInBuffer() { }
+        }
+
+        [Fact]
+        public void SplitRepliesAreJoinedAndRatesAreSentAsTheMountReadsThem()
+        {
+            SlowLink link = new SlowLink();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            TestApp.Impl.iface_ = link;
+            try
+            {
+                link.Parts.Enqueue("nN");
+                link.Parts.Enqueue("pH#");
+                Assert.Equal("nNpH#", TestApp.Impl.GetStatus());
+
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                link.Parts.Enqueue("1#");
+                Assert.True(TestApp.Impl.SetTrackRate(1.5));
+                TestApp.Impl.SetDeclinationRate(0);
+                Assert.Equal(new[] { ":GU#", ":TC0001.50#" }, link.Written);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                TestApp.Impl.iface_ = null;
             }
         }
 

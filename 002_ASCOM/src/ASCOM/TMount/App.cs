@@ -167,8 +167,8 @@ namespace ASCOM.TMount
                     if (hWnd == IntPtr.Zero)
                     {
                         // A matching process with no main window yet (still starting or hidden)
-                        // stops the search without activating anything.
-                        break;
+                        // is passed over, and the search goes on.
+                        continue;
                     }
                     // 激活已存在实例
                     ShowWindowAsync(hWnd, SW_RESTORE);

@@ -68,9 +68,8 @@ namespace ASCOM.TMount
                     }
                     catch
                     {
-                        // A "COM" prefix followed by a non-numeric suffix returns null rather than
-                        // COM1, so callers must handle null.
-                        return null;
+                        // A "COM" prefix followed by a non-numeric suffix falls back to COM1 too.
+                        return "COM1";
                     }
                 }
                 return "COM1";
@@ -208,10 +207,15 @@ namespace ASCOM.TMount
                 }
                 return "";
             }
+            catch (IOException)
+            {
+                // A file that cannot be read just now (held by a save) keeps its settings.
+                return "";
+            }
             catch
             {
-                // Any read or parse failure overwrites the whole file with defaults, discarding
-                // every other saved setting.
+                // Any other read or parse failure overwrites the whole file with defaults,
+                // discarding every other saved setting.
                 WriteDefaultXml();
                 return "";
             }
@@ -249,6 +253,7 @@ namespace ASCOM.TMount
                 }
                 xmlDocument.Save(filePath_);
             }
+            catch (IOException) { }
             catch { WriteDefaultXml(); }
         }
 

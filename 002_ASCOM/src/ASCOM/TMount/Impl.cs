@@ -214,11 +214,12 @@ namespace ASCOM.TMount
                         }
                         else
                         {
-                            // A chunk with no terminator is replaced by "0#" and the next buffered
-                            // bytes are read. If nothing more is waiting, the loop ends and "0#"
-                            // is returned.
-                            response = "0#";
+                            // A chunk with no terminator is kept and the rest of the reply is
+                            // awaited within the same 2000 ms. A reply still incomplete then is
+                            // returned as "0#".
+                            while (conn.BytesToRead == 0 && Environment.TickCount - tick <= 2000) Thread.Sleep(20);
                             bytes = conn.BytesToRead;
+                            if (bytes == 0) response = "0#";
                         }
                     }
                     return response;
@@ -791,10 +792,9 @@ namespace ASCOM.TMount
 
         public void SetDeclinationRate(double value)
         {
+            // The mount's custom rate (:TC) is the RA tracking rate, so the declination rate is
+            // only kept.
             fDeclinationRate_ = value;
-            // Degrees per second are divided by 15.041084 before being sent as the custom rate;
-            // 15.041084 gives 1.0.
-            SetTrackRate((value / 15.041084));
         }
 
         // 儀器要求是  整數角度/秒 和角度/秒 (SetMoveRate) 風格相同
@@ -1033,6 +1033,9 @@ namespace ASCOM.TMount
         public void SlewToCoordinates(double RightAscension, double Declination)
         {
             SlewToCoordinatesAsync(RightAscension, Declination);
+            // As in Park, a short pause lets the mount begin moving before status is read; until
+            // then the status may still contain "N".
+            Thread.Sleep(100);
             if (!WaitForStatus("N", 60 * 1000))
                 throw new InvalidOperationException("SlewToCoordinates: slew did not complete");
         }
@@ -1396,7 +1399,7 @@ namespace ASCOM.TMount
         public void SetMoveRate(double fRate)
         {
             // 12.5 becomes "0012.50", sent as ":RV0012.50#".
-            string strRate = string.Format("{0:0000.00}", fRate);
+            string strRate = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0000.00}", fRate);
             if (Main._saveLog)
                 DebugLog("Set Move Rate Value", strRate);
             Send(":RV" + strRate + "#", eCMD.NONE);
@@ -1518,7 +1521,7 @@ namespace ASCOM.TMount
             //         Note: This parameter is to be saved in EEPROM. Until 
             //         next setting this parameter, tracking rate is constant 
             //         after power on.
-            string strRate = string.Format("{0:0000.00}", fRate);
+            string strRate = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0000.00}", fRate);
             return ParseRet(Get(":TC" + strRate + "#", eCMD.SET_USERDEFINED_TRACK_RATE));
         }
 
@@ -1968,7 +1971,7 @@ namespace ASCOM.TMount
             {
                 // The reply is parsed as a double and rounded to an int, so "0000.50" gives 0 and
                 // "0002.00" gives 2.
-                return Convert.ToInt32(Convert.ToDouble(strCmd));
+                return Convert.ToInt32(Convert.ToDouble(strCmd, System.Globalization.CultureInfo.InvariantCulture));
             }
             catch
             {
@@ -2418,6 +2421,7 @@ namespace ASCOM.TMount
                         }
                         else
                         {
+                            loop_ = false;
                             CloseInterface();
                         }
                         // EVT_CONNECT "0" is fired even when Main had already marked the link as
@@ -2607,7 +2611,7 @@ namespace ASCOM.TMount
                 StopWorkerThreads();
                 CloseInterface();
                 FireEvent(eCMD.EVT_CONNECT, "0");
-                return true;
+                return false;
             }
 
             if (!OpenInterface(bThrow))

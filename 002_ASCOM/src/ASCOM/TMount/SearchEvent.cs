@@ -68,7 +68,8 @@ namespace ASCOM.TMount
             this.InitImage();
             this.InitView();
                 
-            // This handler is added again each time the dialog is built and is never removed here.
+            // Removed first, so the handler is added once however often the dialog is built.
+            AppDomain.CurrentDomain.AssemblyResolve -= BluetoothUtility.CurrentDomain_AssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += BluetoothUtility.CurrentDomain_AssemblyResolve;
             this.Load += new EventHandler(this.ConnectForm_Load);
             this.FormClosed += new FormClosedEventHandler(this.ConnectForm_Closed);
@@ -168,6 +169,7 @@ namespace ASCOM.TMount
                     }
 
                     this.timer_.stopScanTimer();
+                    this.lb_state.Text = "State:connecting";
                     this.timer_.startConnectTimer(new EventHandler(this.connectingDynamicChange));
                     this._scanFlag = true;
                     this.btnScan.Text = GUtil.fromid("startscan");
@@ -194,7 +196,7 @@ namespace ASCOM.TMount
             if (!string.IsNullOrEmpty(info.Mac))
             {
                 // When no scan is active, new rows are taken only until the list holds 3.
-                if (this.bluetoothListView.Items.Count < 3 || this._scanFlag)
+                if (this.bluetoothListView.Items.Count < 3 || !this._scanFlag)
                 {
                     // A device already stored and already shown is skipped, so repeat scan reports
                     // make no duplicate rows.
@@ -330,7 +332,7 @@ namespace ASCOM.TMount
                     }
                     break;
                 case BluetoothState.Disconnecting:
-                    state_msg += "disconnected";
+                    state_msg += "disconnecting";
                     break;
                 case BluetoothState.Disconnected:
                     state_msg += "disconnected";

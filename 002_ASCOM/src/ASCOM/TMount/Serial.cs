@@ -280,10 +280,9 @@ namespace ASCOM.TMount
                     {
                         continue;
                     }
-                    // When a block is larger than the space left, the remainder is enqueued at the
-                    // tail. For example, with count 4 and blocks [6 bytes, 3 bytes], 4 bytes are
-                    // copied and the queue becomes [3, 2], so the leftover is read after later
-                    // blocks.
+                    // When a block is larger than the space left, the remainder goes back to the
+                    // head. For example, with count 4 and blocks [6 bytes, 3 bytes], 4 bytes are
+                    // copied and the queue becomes [2, 3], so the leftover is read first.
                     int take = Math.Min(count - copied, block.Length);
                     Array.Copy(block, 0, buffer, offset + copied, take);
                     copied += take;
@@ -291,7 +290,10 @@ namespace ASCOM.TMount
                     {
                         byte[] rest = new byte[block.Length - take];
                         Array.Copy(block, take, rest, 0, rest.Length);
+                        byte[][] later = Main._bluetoothRecvQueue.ToArray();
+                        Main._bluetoothRecvQueue.Clear();
                         Main._bluetoothRecvQueue.Enqueue(rest);
+                        foreach (byte[] b in later) Main._bluetoothRecvQueue.Enqueue(b);
                     }
                 }
                 if (Main._bluetoothRecvQueue.Count == 0)
