@@ -253,6 +253,7 @@ namespace ASCOM.TMount
                 }
                 xmlDocument.Save(filePath_);
             }
+            // A file held by another save keeps its settings; this value is not written then.
             catch (IOException) { }
             catch { WriteDefaultXml(); }
         }
