@@ -5,7 +5,7 @@
 set -eu
 root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/TMount.slnx" -v q -nologo
-bin="$root/002_ASCOM/bin/Debug/net48"
+bin="$root/TMount/bin/Debug/net48"
 mono "$root/stubs/MountSimulator/bin/Debug/net48/MountSimulator.exe" 127.0.0.1 8080 &
 sim=$!
 python3 -m http.server 8000 --bind 127.0.0.1 --directory "$root/stubs" >/dev/null 2>&1 &
