@@ -8,7 +8,7 @@ namespace TMount.Tests
 {
     /// <summary>
     /// Bluetooth LE through the search window, BleBluetoothManage and IBle, with the stand-in
-    /// radio reaching the mount stand-in (job 4).
+    /// radio reaching the mount stand-in.
     /// </summary>
     public class BluetoothTests : IDisposable
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace TMount.Tests
 {
     /// <summary>
-    /// The Park, Home and Setup windows opened from the main window (jobs 6, 7 and 9).
+    /// The Park, Home and Setup windows opened from the main window.
     /// </summary>
     public class DialogTests : IDisposable
     {

@@ -14,7 +14,7 @@ namespace TMount.Tests
 {
     /// <summary>
     /// The ASCOM driver as a client calls it: Mount in the test process, the pipe to the running
-    /// TMount, its Impl, and the mount stand-in (jobs 12 to 23).
+    /// TMount, its Impl, and the mount stand-in.
     /// </summary>
     public class DriverTests : IDisposable
     {

@@ -10,7 +10,7 @@ namespace TMount.Tests
 {
     /// <summary>
     /// The firmware window against the firmware-server stand-in (python3's http.server on
-    /// loopback) and the mount stand-in's bootloader (job 8).
+    /// loopback) and the mount stand-in's bootloader.
     /// </summary>
     public class FirmwareTests : IDisposable
     {

@@ -14,8 +14,7 @@ using Xunit;
 namespace TMount.Tests
 {
     /// <summary>
-    /// The main window: start, connect and disconnect, status, theme and log (jobs 1, 2, 3, 5, 10
-    /// and 11).
+    /// The main window: start, connect and disconnect, status, theme and log.
     /// </summary>
     public class MainWindowTests : IDisposable
     {
