@@ -68,30 +68,30 @@ internal class i18n
           }
        }
        
-       if (en_.TryGetValue(id, out str)) {}
+       en_.TryGetValue(id, out str);
        return str;
     }
 
     // 加载
-    private bool loadxml(Dictionary<string,string> dir, string filename)
+    private bool loadxml(Dictionary<string,string> table, string filename)
     {
-        XmlDocument xmlDocResource1 = new XmlDocument();
+        XmlDocument xmlDoc = new XmlDocument();
         // Throws if the named resource is absent or is not well-formed XML; the constructor does
         // not catch this.
-        xmlDocResource1.Load(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(filename));
+        xmlDoc.Load(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(filename));
 
-        XmlNode nodes = xmlDocResource1.SelectSingleNode("i18n");
-        if (nodes == null)
+        XmlNode root = xmlDoc.SelectSingleNode("i18n");
+        if (root == null)
            return false;
-        XmlNodeList childitems = nodes.ChildNodes;
+        XmlNodeList childitems = root.ChildNodes;
         if (childitems == null || childitems.Count == 0)
            return false;
             
         // 遍历XML文档中的每个节点
-        for (int index1 = 0; index1 < childitems.Count; ++index1)
+        for (int i = 0; i < childitems.Count; ++i)
         {
             // 把节点作为一个XML元素来读取
-            XmlAttributeCollection objNamedNodeMap = childitems.Item(index1).Attributes;
+            XmlAttributeCollection objNamedNodeMap = childitems.Item(i).Attributes;
             // Comments, text and elements with fewer than two attributes are skipped; those with an
             // empty id or empty val are skipped too.
             if (objNamedNodeMap != null && objNamedNodeMap.Count >= 2)
@@ -106,13 +106,13 @@ internal class i18n
                        
                        // Dictionary.Add throws on a repeated id, so every id must be unique within
                        // one file.
-                       dir.Add(objItemID.Value, objItemText.Value);
+                       table.Add(objItemID.Value, objItemText.Value);
                     }
                 }
             }
         }
         // Returns false when no entry was accepted, which the constructor treats as a missing
         // language.
-        return (dir.Count > 0);
+        return (table.Count > 0);
     }
 }

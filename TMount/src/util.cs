@@ -389,11 +389,11 @@ static class GUtil
         // Expects MM/DD/YY; the two-digit year is taken as 2000 plus YY.
         if (strDate.Length == 8)
         {
-            string[] strYMD = strDate.Split('/');
-            if (strYMD.Length == 3 &&
-                int.TryParse(strYMD[0], out nMonth) && nMonth >= 1 && nMonth <= 12 &&
-                int.TryParse(strYMD[1], out nDay) && nDay >= 1 && nDay <= 31 &&
-                int.TryParse(strYMD[2], out nYear) && nYear > 0)
+            string[] strMDY = strDate.Split('/');
+            if (strMDY.Length == 3 &&
+                int.TryParse(strMDY[0], out nMonth) && nMonth >= 1 && nMonth <= 12 &&
+                int.TryParse(strMDY[1], out nDay) && nDay >= 1 && nDay <= 31 &&
+                int.TryParse(strMDY[2], out nYear) && nYear > 0)
             {
                 nYear += 2000;
                 if (strTime.Length == 8)
@@ -436,7 +436,7 @@ static class GUtil
             return -1;
         }
         bParseResult = true;
-        return nHour + nMinute / 60.0 + (double)nSecond / 3600.0;
+        return nHour + nMinute / 60.0 + nSecond / 3600.0;
     }
 
     // 判断时区格式
@@ -449,11 +449,7 @@ static class GUtil
             return false;
         }
         int nHour, nMinute;
-        if (int.TryParse(strTimeZone.Substring(0, 3), out nHour) && int.TryParse(strTimeZone.Substring(4, 2), out nMinute))
-        {
-            return true;
-        }
-        return false;
+        return int.TryParse(strTimeZone.Substring(0, 3), out nHour) && int.TryParse(strTimeZone.Substring(4, 2), out nMinute);
     }
 
     // 获取当前时区
