@@ -30,7 +30,7 @@ namespace ASCOM.TMount
         private int _updatemsg_currentlen = 0;
         private int _updatemsg_generallen = 0;
         private int _updatemsg_generalserialnum = 0;
-        private int _updatemsg_currrentserialnum = 0;
+        private int _updatemsg_currentserialnum = 0;
         private const int _updatepacket_totallen = 4096;
         private const int _updatepacket_actuallen = 4086;
         private bool _firmwareLoading = false;
@@ -284,7 +284,7 @@ namespace ASCOM.TMount
             int startTick = Environment.TickCount;
             try
             {
-                await Task.Run(() => GetFrimwareInfo());
+                await Task.Run(() => GetFirmwareInfo());
             }
             catch (Exception ex)
             {
@@ -319,14 +319,7 @@ namespace ASCOM.TMount
 
             if (App.Get().IsConnected())
             {
-                if (Main._eINTERFACE == Main.eINTERFACE.NetWork)
-                {
-                    _isNetworkInterface = true;
-                }
-                else
-                {
-                    _isNetworkInterface = false;
-                }
+                _isNetworkInterface = Main._eINTERFACE == Main.eINTERFACE.NetWork;
             }
         }
 
@@ -446,7 +439,6 @@ namespace ASCOM.TMount
 
         private void UpdateEvent_Load(object sender, EventArgs e)
         {
-            ;
         }
 
         /// <summary>Block closing while firmware download or upgrade is running.</summary>
@@ -488,7 +480,6 @@ namespace ASCOM.TMount
         /// </summary>
         private void updateEvent_TimerInitialize()
         {
-            ;
             this.updateTimer.Interval = 2000;
             this.updateTimer.Tick += (object s, EventArgs e) =>
             {
@@ -549,8 +540,8 @@ namespace ASCOM.TMount
                 return;
             }
 
-            byte[] lenghtbuffer = BitConverter.GetBytes((Int16)update_unvalidreply.Length).Reverse().ToArray();
-            updateEvent_SocketSend(lenghtbuffer);
+            byte[] lengthbuffer = BitConverter.GetBytes((Int16)update_unvalidreply.Length).Reverse().ToArray();
+            updateEvent_SocketSend(lengthbuffer);
             updateEvent_SocketSend(update_unvalidreply);
             updateTimer.Start();
             #endregion
@@ -677,8 +668,7 @@ namespace ASCOM.TMount
 
                     int verNum;
                     string verNumberStr = Encoding.ASCII.GetString(updatemsg_namebuffer).Trim('\0').Substring(10, 1);
-                    bool parsed = int.TryParse(verNumberStr, out verNum);
-                    if (parsed)
+                    if (int.TryParse(verNumberStr, out verNum))
                     {
                         _updatemsg_versionnum = verNum;
                     }
@@ -696,7 +686,7 @@ namespace ASCOM.TMount
                     }
                 }
             }
-            else if (_updatemsg_currrentserialnum == _updatemsg_generalserialnum)
+            else if (_updatemsg_currentserialnum == _updatemsg_generalserialnum)
             {
                 if ((msg.Contains("1E") || msg.Contains("2E")) && _isUpdating == UpdateState.IDLE)
                 {
@@ -731,9 +721,9 @@ namespace ASCOM.TMount
                 progressBarUpdate.Value = (int)progress;
             });
 
-            if (_updatemsg_currrentserialnum < _updatemsg_generalserialnum)
+            if (_updatemsg_currentserialnum < _updatemsg_generalserialnum)
             {
-                _updatemsg_currrentserialnum++;
+                _updatemsg_currentserialnum++;
                 updateEvent_TransferContinue();
             }
             else
@@ -750,17 +740,17 @@ namespace ASCOM.TMount
             int check = 0;
             byte[] headflag, tailflag;
 
-            int upgradepacket_padlen = (_updatemsg_currrentserialnum != _updatemsg_generalserialnum) ? _updatepacket_actuallen : _updatemsg_taillen;
+            int upgradepacket_padlen = (_updatemsg_currentserialnum != _updatemsg_generalserialnum) ? _updatepacket_actuallen : _updatemsg_taillen;
 
             byte[] data = new byte[upgradepacket_padlen];
-            fs.Position = _updatemsg_currrentserialnum * _updatepacket_actuallen;
+            fs.Position = _updatemsg_currentserialnum * _updatepacket_actuallen;
             fs.Read(data, 0, data.Length);
             foreach (byte b in data)
             {
                 check += Math.Abs(b & 0xff);
             }
 
-            if (_updatemsg_currrentserialnum != _updatemsg_generalserialnum)
+            if (_updatemsg_currentserialnum != _updatemsg_generalserialnum)
             {
                 headflag = updatesocket_group[(int)UpdateIndex.ESPCONTINUE_HEAD];
                 tailflag = updatesocket_group[(int)UpdateIndex.ESPCONTINUE_TAIL];
@@ -771,10 +761,10 @@ namespace ASCOM.TMount
                 tailflag = updatesocket_group[(int)UpdateIndex.ESPFINISH_TAIL];
             }
 
-            byte[] checkbuffer = BitConverter.GetBytes((int)check).Reverse().ToArray();
-            byte[] serialbuffer = BitConverter.GetBytes((Int16)_updatemsg_currrentserialnum).Reverse().ToArray();
-            byte[] lenghtbuffer = BitConverter.GetBytes((Int16)(headflag.Length + upgradepacket_padlen + checkbuffer.Length + serialbuffer.Length + tailflag.Length)).Reverse().ToArray();
-            updateEvent_SocketSend(lenghtbuffer);
+            byte[] checkbuffer = BitConverter.GetBytes(check).Reverse().ToArray();
+            byte[] serialbuffer = BitConverter.GetBytes((Int16)_updatemsg_currentserialnum).Reverse().ToArray();
+            byte[] lengthbuffer = BitConverter.GetBytes((Int16)(headflag.Length + upgradepacket_padlen + checkbuffer.Length + serialbuffer.Length + tailflag.Length)).Reverse().ToArray();
+            updateEvent_SocketSend(lengthbuffer);
             updateEvent_SocketSend(headflag);
             updateEvent_SocketSend(data);
             updateEvent_SocketSend(checkbuffer);
@@ -796,11 +786,11 @@ namespace ASCOM.TMount
         {
             int check = 0;
             byte[] headflag, tailflag;
-            Int16 usb_upgradepacket_actuallen = _isNetworkInterface ? (Int16)_updatepacket_actuallen :  (Int16)(_updatepacket_totallen/2);
-            Int16 upgradepacket_padlen = (_updatemsg_currrentserialnum != _updatemsg_generalserialnum) ? (Int16)usb_upgradepacket_actuallen : (Int16)_updatemsg_taillen;
+            Int16 upgradepacket_actuallen = _isNetworkInterface ? (Int16)_updatepacket_actuallen :  (Int16)(_updatepacket_totallen/2);
+            Int16 upgradepacket_padlen = (_updatemsg_currentserialnum != _updatemsg_generalserialnum) ? upgradepacket_actuallen : (Int16)_updatemsg_taillen;
             
             byte[] data = new byte[upgradepacket_padlen];
-            fs.Position = _updatemsg_currrentserialnum * usb_upgradepacket_actuallen;
+            fs.Position = _updatemsg_currentserialnum * upgradepacket_actuallen;
             fs.Read(data, 0, data.Length);
             foreach (byte b in data)
             {
@@ -811,14 +801,14 @@ namespace ASCOM.TMount
             {
                 updateEvent_SerialWrite(this.update_usb_head);
                 updateEvent_SerialWrite(data);
-                updateEvent_SerialWrite(BitConverter.GetBytes((int)check).Reverse().ToArray());
-                byte[] serialbuffer = BitConverter.GetBytes((UInt16)_updatemsg_currrentserialnum);
+                updateEvent_SerialWrite(BitConverter.GetBytes(check).Reverse().ToArray());
+                byte[] serialbuffer = BitConverter.GetBytes((UInt16)_updatemsg_currentserialnum);
                 updateEvent_SerialWrite(serialbuffer.Reverse().ToArray());
                 updateEvent_SerialWrite(this.update_usb_tail);
             }
             else
             {
-                if (_updatemsg_currrentserialnum != _updatemsg_generalserialnum)
+                if (_updatemsg_currentserialnum != _updatemsg_generalserialnum)
                 {
                     headflag = updatesocket_group[(int)UpdateIndex.STMCONTINUE_HEAD];
                     tailflag = updatesocket_group[(int)UpdateIndex.STMCONTINUE_TAIL];
@@ -829,10 +819,10 @@ namespace ASCOM.TMount
                     tailflag = updatesocket_group[(int)UpdateIndex.STMFINISH_TAIL];
                 }
 
-                byte[] checkbuffer = BitConverter.GetBytes((int)check).Reverse().ToArray();
-                byte[] serialbuffer = BitConverter.GetBytes((Int16)_updatemsg_currrentserialnum).Reverse().ToArray();
-                byte[] lenghtbuffer = BitConverter.GetBytes((Int16)(headflag.Length + upgradepacket_padlen + checkbuffer.Length + serialbuffer.Length + tailflag.Length)).Reverse().ToArray();
-                updateEvent_SocketSend(lenghtbuffer);
+                byte[] checkbuffer = BitConverter.GetBytes(check).Reverse().ToArray();
+                byte[] serialbuffer = BitConverter.GetBytes((Int16)_updatemsg_currentserialnum).Reverse().ToArray();
+                byte[] lengthbuffer = BitConverter.GetBytes((Int16)(headflag.Length + upgradepacket_padlen + checkbuffer.Length + serialbuffer.Length + tailflag.Length)).Reverse().ToArray();
+                updateEvent_SocketSend(lengthbuffer);
                 updateEvent_SocketSend(headflag);
                 updateEvent_SocketSend(data);
                 updateEvent_SocketSend(checkbuffer);
@@ -884,8 +874,7 @@ namespace ASCOM.TMount
                 if (_isNetworkInterface)
                 {
                     int verNum;
-                    bool parsed = int.TryParse(rawName.Substring(10, 1), out verNum);
-                    if (parsed)
+                    if (int.TryParse(rawName.Substring(10, 1), out verNum))
                     {
                         _updatemsg_versionnum = verNum;
                     }
@@ -898,8 +887,8 @@ namespace ASCOM.TMount
                         this.update_stm_flash[2] = 2;
                     }
                         
-                    byte[] bytebuffer = BitConverter.GetBytes((Int16)update_stm_flash.Length).Reverse().ToArray();
-                    updateEvent_SocketSend(bytebuffer);
+                    byte[] lengthbuffer = BitConverter.GetBytes((Int16)update_stm_flash.Length).Reverse().ToArray();
+                    updateEvent_SocketSend(lengthbuffer);
                     updateEvent_SocketSend(update_stm_flash);
                 }
                 else
@@ -909,8 +898,8 @@ namespace ASCOM.TMount
             }
             else if (rawName.StartsWith(_updatepacketprefix_MHC))
             {
-                byte[] bytebuffer = BitConverter.GetBytes((Int16)update_esp_flash.Length).Reverse().ToArray();
-                updateEvent_SocketSend(bytebuffer);
+                byte[] lengthbuffer = BitConverter.GetBytes((Int16)update_esp_flash.Length).Reverse().ToArray();
+                updateEvent_SocketSend(lengthbuffer);
                 updateEvent_SocketSend(update_esp_flash);
             }
             _isUpdating = UpdateState.IDLE;
@@ -942,7 +931,7 @@ namespace ASCOM.TMount
         /// <summary>
         /// mutex for quit
         /// </summary>
-        private void updateEvant_QuitLoopThread()
+        private void updateEvent_QuitLoopThread()
         {
             Main.SetUpgrading(true);
 
@@ -988,7 +977,7 @@ namespace ASCOM.TMount
             {
                 _isUpdating = UpdateState.BUSY;
                 SetUpgradeInProgress(true, true);
-                updateEvant_QuitLoopThread();
+                updateEvent_QuitLoopThread();
 
                 if (_isNetworkInterface == false)
                 {
@@ -1063,7 +1052,7 @@ namespace ASCOM.TMount
 
             if (_isUpdating == UpdateState.IDLE)
             {
-                updateEvant_QuitLoopThread();
+                updateEvent_QuitLoopThread();
                 _isUpdating = UpdateState.BUSY;
                 SetUpgradeInProgress(false, true);
                 Main.OnSocketReceived -= updateSocket_CallBack;
@@ -1152,7 +1141,7 @@ namespace ASCOM.TMount
             }
         }
 
-        private void GetFrimwareInfo()
+        private void GetFirmwareInfo()
         {
             firmwareDir = GetTheStoragePath();
             if (string.IsNullOrWhiteSpace(firmwareDir))
@@ -1565,10 +1554,10 @@ namespace ASCOM.TMount
             string tempPath = savePath + ".tmp";
             try
             {
-                string direct = Path.GetDirectoryName(savePath);
-                if (!string.IsNullOrWhiteSpace(direct) && !Directory.Exists(direct))
+                string saveDir = Path.GetDirectoryName(savePath);
+                if (!string.IsNullOrWhiteSpace(saveDir) && !Directory.Exists(saveDir))
                 {
-                    Directory.CreateDirectory(direct);
+                    Directory.CreateDirectory(saveDir);
                 }
 
                 if (File.Exists(tempPath))
