@@ -62,7 +62,7 @@ namespace ASCOM.TMount
             this.Close();
         }
 
-        private void buttonFingHome_Click(object sender, EventArgs e)
+        private void buttonFindHome_Click(object sender, EventArgs e)
         {
             if (MessageBox.Show(this, GUtil.fromid("findhomemegshw"), GUtil.fromid("findhometip"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
             {

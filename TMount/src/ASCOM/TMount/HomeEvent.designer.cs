@@ -39,7 +39,7 @@ namespace ASCOM.TMount
             this.bt_FindHome.TabIndex = 1;
             this.bt_FindHome.Text = "Find Home";
             this.bt_FindHome.UseVisualStyleBackColor = true;
-            this.bt_FindHome.Click += new System.EventHandler(this.buttonFingHome_Click);
+            this.bt_FindHome.Click += new System.EventHandler(this.buttonFindHome_Click);
 
             this.bt_SetHome.Location = new System.Drawing.Point(81, 118);
             this.bt_SetHome.Margin = new System.Windows.Forms.Padding(4);

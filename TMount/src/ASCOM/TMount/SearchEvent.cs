@@ -49,7 +49,7 @@ namespace ASCOM.TMount
             this.ShowIcon = false;
 
           
-            // Apply theme to the settings window
+            // Apply theme to the search window
             if (ThemeManager.CurrentTheme == ThemeMode.Night)
             {
                 ThemeManager.ApplyTheme(this);
@@ -202,9 +202,9 @@ namespace ASCOM.TMount
                     // make no duplicate rows.
                     if (Main.hashMap.ContainsKey(info.Mac))
                     {
-                        foreach (object item in this.bluetoothListView.Items)
+                        foreach (ListViewItem item in this.bluetoothListView.Items)
                         {
-                            if (((ListViewItem)item).SubItems[1].Text == info.Mac)
+                            if (item.SubItems[1].Text == info.Mac)
                             {
                                 return;
                             }
@@ -248,14 +248,6 @@ namespace ASCOM.TMount
                         this.bluetoothListView.EndUpdate();
                     }
                 }
-                else
-                {
-                    return;
-                }
-            }
-            else
-            {
-                return;
             }
         }
 
@@ -494,7 +486,6 @@ namespace ASCOM.TMount
                     }
                     else
                     {
-                        _isScanning = true;
                         // If StopScan fails, the UI stays in the scanning state.
                         if (!mManage_.StopScan())
                         {
