@@ -278,7 +278,7 @@ namespace ASCOM.TMount
 
         public bool SyncMountByPC(string strDate, string strTime, int nTimeZoneHour, int nTimeZoneMinute)
         {
-            string mytz_date = "01/01/22";
+            string mountDate = "01/01/22";
 
             // Order matters: time zone, then date, then time. The first refusal stops the sequence
             // and later values are not sent.
@@ -286,8 +286,8 @@ namespace ASCOM.TMount
             // Only a 10-character yyyy-MM-dd string is converted, to MM/dd/yy. Any other length
             // sends the fixed fallback date.
             if (strDate.Length == 10)
-                mytz_date = strDate.Substring(5, 2) + "/" + strDate.Substring(8, 2) + "/" + strDate.Substring(2, 2);
-            if (!SetDate(mytz_date)) return false;
+                mountDate = strDate.Substring(5, 2) + "/" + strDate.Substring(8, 2) + "/" + strDate.Substring(2, 2);
+            if (!SetDate(mountDate)) return false;
             if (!SetTime(strTime)) return false;
 
             return true;
@@ -370,12 +370,10 @@ namespace ASCOM.TMount
         }
         public DateTime GetDateTime()
         {
-            string str1 = GetDate();
-            string str2 = GetTime();
+            string date = GetDate();
+            string time = GetTime();
             bool b;
-            var localTime = GUtil.ParseDateTime(str1, str2, out b);
-
-            return localTime;
+            return GUtil.ParseDateTime(date, time, out b);
         }
         public string SetLST(int nHour, int nMinute, int nSecond)
         {
@@ -422,20 +420,18 @@ namespace ASCOM.TMount
 
         public string SyncRADec(string strRA, string strDec)
         {
-            var cmd = eCMD.SET_SYNC_RADEC;
             string syncStr = string.Format(
                 ":SMMC{0}&{1}#", strRA, strDec);
-            return Get(syncStr, cmd);
+            return Get(syncStr, eCMD.SET_SYNC_RADEC);
         }
 
         public eErrCode SyncRADec(
             int nRAD, int nRAM, int nRAS, int nDecD, int nDecM, int nDecS, bool bDecNegative)
         {
-            var cmd = eCMD.SET_SYNC_RADEC;
             string syncStr = string.Format(
                 ":SMMC{0:D2}:{1:D2}:{2:D2}&{3}{4:D2}*{5:D2}:{6:D2}#",
                 nRAD, nRAM, nRAS, NegSymbol(bDecNegative), nDecD, nDecM, nDecS);
-            string strRet = Get(syncStr, cmd);
+            string strRet = Get(syncStr, eCMD.SET_SYNC_RADEC);
             if (strRet == "N/A#") return eErrCode.OK;
             return ParseErrCode(strRet);
         }
@@ -614,8 +610,7 @@ namespace ASCOM.TMount
         private string ProcLongi(string strLongi)
         {
             // An unsigned longitude is treated as east and gets a leading '+'.
-            strLongi = (strLongi.StartsWith("-")) ? strLongi : (strLongi.StartsWith("+") ? strLongi : "+" + strLongi);
-            return strLongi;
+            return (strLongi.StartsWith("-")) ? strLongi : (strLongi.StartsWith("+") ? strLongi : "+" + strLongi);
         }
 
         public bool ParseLongi(string strLongi)
@@ -762,9 +757,7 @@ namespace ASCOM.TMount
         }
         public bool AtPark()
         {
-            if (IsPark())
-                return true;
-            return false;
+            return IsPark();
         }
 
         public double Altitude()
@@ -1278,11 +1271,11 @@ namespace ASCOM.TMount
             double offsetDbl;
             try
             {
-                int offsetInt = Int32.Parse(offsetStr.Substring(0, 3));
+                int offsetHour = Int32.Parse(offsetStr.Substring(0, 3));
                 int offsetMin = Int32.Parse(offsetStr.Substring(4, 2));
                 // Offset "+08:00" gives 8.0 and "-05:30" gives -5.5. The minutes take the sign of
                 // the hour part; an hour part of 0 subtracts them.
-                offsetDbl = (offsetInt <= 0) ? (offsetInt - offsetMin / 60.0) : (offsetInt + offsetMin / 60.0);
+                offsetDbl = (offsetHour <= 0) ? (offsetHour - offsetMin / 60.0) : (offsetHour + offsetMin / 60.0);
             }
             catch (FormatException)
             {
@@ -1302,9 +1295,9 @@ namespace ASCOM.TMount
             double offsetDbl;
             try
             {
-                int offsetInt = Int32.Parse(offsetStr.Substring(0, 3));
+                int offsetHour = Int32.Parse(offsetStr.Substring(0, 3));
                 int offsetMin = Int32.Parse(offsetStr.Substring(4, 2));
-                offsetDbl = (offsetInt <= 0) ? (offsetInt - offsetMin / 60.0) : (offsetInt + offsetMin / 60.0);
+                offsetDbl = (offsetHour <= 0) ? (offsetHour - offsetMin / 60.0) : (offsetHour + offsetMin / 60.0);
             }
             catch (FormatException)
             {
@@ -1364,15 +1357,13 @@ namespace ASCOM.TMount
             }
             set
             {
-                DateTime dt = value;
-
-                if (!SetDate(dt.Month, dt.Day, dt.Year))
+                if (!SetDate(value.Month, value.Day, value.Year))
                     throw new InvalidOperationException(
-                        $"UTCDate, set date failed: {dt.ToString("MM/dd/yy", System.Globalization.CultureInfo.GetCultureInfo("en-us"))}");
+                        $"UTCDate, set date failed: {value.ToString("MM/dd/yy", System.Globalization.CultureInfo.GetCultureInfo("en-us"))}");
 
-                if (!SetTime(dt.Hour, dt.Minute, dt.Second))
+                if (!SetTime(value.Hour, value.Minute, value.Second))
                     throw new InvalidOperationException(
-                        $"UTCDate, set date failed: {dt.ToString("HH:mm:ss", System.Globalization.CultureInfo.GetCultureInfo("en-us"))}");
+                        $"UTCDate, set date failed: {value.ToString("HH:mm:ss", System.Globalization.CultureInfo.GetCultureInfo("en-us"))}");
 
             }
         }
@@ -1813,25 +1804,25 @@ namespace ASCOM.TMount
         {
             // The first five characters are the version number, so "1.24.00" appears in the
             // banner. Replies shorter than five leave the banner unchanged.
-            string s1 = GetStr(":GV#", eCMD.GET_FWVER); // ex: 1.24.00#0000
+            string version = GetStr(":GV#", eCMD.GET_FWVER); // ex: 1.24.00#0000
 
-            if (s1.Length >= 5)
+            if (version.Length >= 5)
             {
-                Main._currentVersion_SH = s1;
+                Main._currentVersion_SH = version;
                 // Four-letter model names get one more leading space and two more after "_VERSION"
                 // than other names.
                 if (Main.hardwareModStr.Length == 4)
                 {
                     Main.hardwareVerStr = @"    " +
-                                Main.hardwareModStr + "_VERSION   " + s1.Substring(0, 5);
+                                Main.hardwareModStr + "_VERSION   " + version.Substring(0, 5);
                 }
                 else
                 {
                     Main.hardwareVerStr = @"   " +
-                                Main.hardwareModStr + "_VERSION " + s1.Substring(0, 5);
+                                Main.hardwareModStr + "_VERSION " + version.Substring(0, 5);
                 }
             }
-            return s1;
+            return version;
         }
 
         public string Model_Mount()
@@ -1901,15 +1892,15 @@ namespace ASCOM.TMount
             // :Gh#                   Get min altitude 
             //         Returns: <ab>#
             //         <ab>: degree of minimum altitude
-            string strCmd = Get(":Gh#", eCMD.GET_GOTO_MIN_ALTITUDE);
+            string strRet = Get(":Gh#", eCMD.GET_GOTO_MIN_ALTITUDE);
 
             // Only a three-character reply like "15#" is parsed; anything else, or a value outside
             // -30 to 89, returns 0.
-            if (strCmd.EndsWith("#") && strCmd.Length == 3)
+            if (strRet.EndsWith("#") && strRet.Length == 3)
             {
-                string c = strCmd.Substring(0, 2);
+                string c = strRet.Substring(0, 2);
 
-                int altitude = 9;
+                int altitude;
 
                 if (Int32.TryParse(c, out altitude) &&
                     altitude >= -30 && altitude <= 89)
@@ -1946,10 +1937,10 @@ namespace ASCOM.TMount
         {
             // :GRl#                    Get Maximum Move Rate
             //         Returns: Max Move Rate
-            string strCmd = GetStr(":GRl#", eCMD.GET_MAXMOVERATE);
+            string strRet = GetStr(":GRl#", eCMD.GET_MAXMOVERATE);
             try
             {
-                return Convert.ToInt32(strCmd);
+                return Convert.ToInt32(strRet);
             }
             catch
             {
@@ -1966,12 +1957,12 @@ namespace ASCOM.TMount
         //        "0008.00#"--16.0X
         public int GetMoveRate()
         {
-            string strCmd = GetStr(":GRV#", eCMD.GET_MOVE_RATE);
+            string strRet = GetStr(":GRV#", eCMD.GET_MOVE_RATE);
             try
             {
                 // The reply is parsed as a double and rounded to an int, so "0000.50" gives 0 and
                 // "0002.00" gives 2.
-                return Convert.ToInt32(Convert.ToDouble(strCmd, System.Globalization.CultureInfo.InvariantCulture));
+                return Convert.ToInt32(Convert.ToDouble(strRet, System.Globalization.CultureInfo.InvariantCulture));
             }
             catch
             {
@@ -2002,11 +1993,11 @@ namespace ASCOM.TMount
             //		2 Disable alignment beep
             //		3 Disable goto and alignment beep
             //         Returns: nothing
-            string strCmd = GetStr(string.Format(":GBz#"), eCMD.GET_BEEPMODE);
+            string strRet = GetStr(":GBz#", eCMD.GET_BEEPMODE);
 
             try
             {
-                return Convert.ToInt32(strCmd);
+                return Convert.ToInt32(strRet);
             }
             catch
             {
@@ -2092,12 +2083,12 @@ namespace ASCOM.TMount
             //         e : unit
             //         f : decimal fraction, e.g: 8.53 means to get the value '8.53'
 
-            string strCmd = GetStr(":Go#", eCMD.GET_ALTITUDEUPPERLIMIT);
+            string strRet = GetStr(":Go#", eCMD.GET_ALTITUDEUPPERLIMIT);
 
             try
             {
                 // A fractional reply such as "8.53" cannot be parsed as an int and returns -1.
-                return Convert.ToInt32(strCmd);
+                return Convert.ToInt32(strRet);
             }
             catch
             {
@@ -2129,12 +2120,12 @@ namespace ASCOM.TMount
             //         a: 10-unit
             //         b: 1-unit
 
-            string strCmd = GetStr(":Gh#", eCMD.GET_ALTITUDELOWERLIMIT);
+            string strRet = GetStr(":Gh#", eCMD.GET_ALTITUDELOWERLIMIT);
 
             try
             {
                 // A reply with a sign or a fraction that Convert cannot parse returns -1.
-                return Convert.ToInt32(strCmd);
+                return Convert.ToInt32(strRet);
             }
             catch
             {
@@ -2338,19 +2329,12 @@ namespace ASCOM.TMount
         public bool IsPark()
         {
             bool bCanPark = false;
-            string strCmd = null;
+            string strParkStatus = null;
 
-            GetParkStatus(out bCanPark, out strCmd);
+            GetParkStatus(out bCanPark, out strParkStatus);
             // Each call queries the mount and overwrites the cached isPark_; only "2#" counts as
             // parked.
-            if (strCmd == "2#")
-            {
-                isPark_ = true;
-            }
-            else
-            {
-                isPark_ = false;
-            }
+            isPark_ = (strParkStatus == "2#");
 
             return isPark_;
         }
@@ -2375,8 +2359,8 @@ namespace ASCOM.TMount
 
         private void LoopThread()
         {
-            int errds_count = 0;
-            bool _attitudeError = false;
+            int errCount = 0;
+            bool _attitudeFetched = false;
             int _lastAttitudeTick = 0;
 
             // This status poll runs on its own thread. Every FireEvent below runs handlers on this
@@ -2389,8 +2373,8 @@ namespace ASCOM.TMount
                 if (status == "")
                 {
                     // means get no response
-                    errds_count++;
-                    if (errds_count >= 3)
+                    errCount++;
+                    if (errCount >= 3)
                     {
                         // Clearing loop_ first makes this loop and the park thread leave their
                         // while conditions. The Join on thrdLoop_ is this same thread and so just
@@ -2435,7 +2419,7 @@ namespace ASCOM.TMount
                 }
                 else
                 {
-                    errds_count = 0;
+                    errCount = 0;
 
                     FireEvent(eCMD.EVT_STATUS, status);
                     bool b = false;
@@ -2448,7 +2432,7 @@ namespace ASCOM.TMount
                     // With a network link and the setup dialog open, position queries run at most
                     // once per 3000 ms. In every other case they run on each pass. The uint cast
                     // keeps the interval right across a TickCount wrap.
-                    if (Main._eINTERFACE != Main.eINTERFACE.NetWork || !setupOpen_ || !_attitudeError ||
+                    if (Main._eINTERFACE != Main.eINTERFACE.NetWork || !setupOpen_ || !_attitudeFetched ||
                         (uint)(now - _lastAttitudeTick) >= 3000)
                     {
                         strRA_ = GetRA();
@@ -2459,7 +2443,7 @@ namespace ASCOM.TMount
                         _lastAttitudeTick = now;
                         // After the first refresh this flag stays true, so the 3000 ms throttle
                         // applies from then on whenever the network and setup conditions hold.
-                        _attitudeError = true;
+                        _attitudeFetched = true;
                     }
 
 
