@@ -27,7 +27,7 @@ namespace ASCOM.TMount
         /// Driver description that displays in the ASCOM Chooser.
         /// </summary>
         private const string driverDesc_ = "ASCOM TMount";
-		private MountTrackingRates TrackingRates_;
+		private MountTrackingRates trackingRates_;
 		private readonly MountAxisRates[] axisRates_;
 		private Util util_;
         private PipeMethodCalls.PipeClient<IMount> pipe_ = null;
@@ -44,7 +44,7 @@ namespace ASCOM.TMount
 			// Rates are indexed by axis: 0 primary, 1 secondary, 2 tertiary. AxisRates relies on
 			// this order.
 			axisRates_ = new[] { new MountAxisRates(TelescopeAxes.axisPrimary), new MountAxisRates(TelescopeAxes.axisSecondary), new MountAxisRates(TelescopeAxes.axisTertiary) };
-			TrackingRates_ = new MountTrackingRates();
+			trackingRates_ = new MountTrackingRates();
         }
 
         private void ClosePipe()
@@ -324,8 +324,7 @@ namespace ASCOM.TMount
         {
             get
             {
-                var driverInfo = String.Format("{0} {1}", driverDesc_, "6.5.33081.20261102");
-                return driverInfo;
+                return String.Format("{0} {1}", driverDesc_, "6.5.33081.20261102");
             }
         }
 
@@ -336,8 +335,7 @@ namespace ASCOM.TMount
                 Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                 // InvariantCulture keeps the version string as major.minor, for example "6.5",
                 // whatever the user's locale.
-                string driverVersion = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", version.Major, version.Minor);
-                return driverVersion;
+                return String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", version.Major, version.Minor);
             }
         }
 
@@ -1042,7 +1040,7 @@ namespace ASCOM.TMount
         {
             get
             {
-                return TrackingRates_;
+                return trackingRates_;
             }
         }
 

@@ -33,7 +33,6 @@ namespace ASCOM.TMount
             var ports = SerialPort.GetPortNames();
             Array.Sort(ports, StringComparer.OrdinalIgnoreCase);
             comboComPort.Items.AddRange(ports);
-            // Config.ComPort returns null for a "COM" name with a non-numeric suffix.
             comboComPort.Text = config.ComPort ?? "";
             textWifi.Text = config.WifiAddress;
         }

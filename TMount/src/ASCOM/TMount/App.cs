@@ -74,11 +74,11 @@ namespace ASCOM.TMount
         [STAThread]
         static void Main(string[] args)
         {
-            bool res;
-            // res is true only when this process created and now owns the mutex; any later copy
-            // takes the else branch and only activates the first window.
-            _mutex = new Mutex(true, "{6F715323-302A-4246-B42F-45A705EC5FC5}", out res);
-            if (res)
+            bool createdNew;
+            // createdNew is true only when this process created and now owns the mutex; any later
+            // copy takes the else branch and only activates the first window.
+            _mutex = new Mutex(true, "{6F715323-302A-4246-B42F-45A705EC5FC5}", out createdNew);
+            if (createdNew)
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
@@ -178,16 +178,16 @@ namespace ASCOM.TMount
             }
         }
 
-        private static bool CheckAdminAsthor()
+        private static bool CheckAdminAuthority()
         {
             var current = System.Security.Principal.WindowsIdentity.GetCurrent();
             var principal = new System.Security.Principal.WindowsPrincipal(current);
             return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
         }
 
-        private static void RequestAdminAsthor()
+        private static void RequestAdminAuthority()
         {
-            if (CheckAdminAsthor())
+            if (CheckAdminAuthority())
             {
                 return;
             }

@@ -12,7 +12,7 @@ namespace ASCOM.TMount
         /// </summary>
         private string filePath_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TMount.xml");
 
-        public string getOrSet_RA
+        public string RA
         {
             get
             {
@@ -24,7 +24,7 @@ namespace ASCOM.TMount
             }
         }
 
-        public string getOrSet_Dec
+        public string Dec
         {
             get
             {
@@ -234,18 +234,17 @@ namespace ASCOM.TMount
                 XmlNode parentNode = xmlDocument.SelectSingleNode("TMount");
                 // If the root is missing, parentNode is null, and the resulting exception resets
                 // the file to defaults and drops this value.
-                XmlNodeList childNodes = parentNode.ChildNodes;
-                bool flag = false;
-                foreach (XmlElement item in childNodes)
+                bool found = false;
+                foreach (XmlElement item in parentNode.ChildNodes)
                 {
                     if (item.Name == strKey)
                     {
                         item.InnerText = strValue;
-                        flag = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!found)
                 {
                     XmlElement xmlElement = xmlDocument.CreateElement(strKey);
                     xmlElement.InnerText = strValue;
